@@ -18,6 +18,7 @@ using CommandLine;
 using log4net;
 using log4net.Config;
 using Unity.Licensing.Client.Audit;
+using Unity.Licensing.Client.Communication;
 using Unity.Licensing.Client.Configuration;
 using Unity.Licensing.Client.Configuration.PathProviders;
 using Unity.Licensing.Client.Services;
@@ -159,7 +160,9 @@ namespace Unity.Licensing.Client
             // without printing "Exiting...".
             if (m_Options.ExecuteLicensingCommand)
             {
-                using (var commandExecutor = new LicensingCommandExecutor(m_Output, new LicensingServiceConfiguration(ServicesConfigurationFactory())))
+                var commandConfiguration = new LicensingServiceConfiguration(ServicesConfigurationFactory());
+                Resolver.Context = ContextProviderFactory(commandConfiguration);
+                using (var commandExecutor = new LicensingCommandExecutor(m_Output, commandConfiguration))
                 {
                     await commandExecutor.Run(m_Options);
                 }
@@ -193,6 +196,11 @@ namespace Unity.Licensing.Client
             {
                 // Display context and entitlements
                 await m_Output.WriteLineAsync($"Using {(m_Options.LicenseFiles.Any() ? "custom" : "default")} licenses at {string.Join(",", m_Options.LicenseFiles)}" );
+                if (!m_Options.LicenseFiles.Any())
+                {
+                    Resolver.Resolver = ResolverFactory(m_Options.LicenseFiles);
+                }
+
                 var resolver = m_Options.LicenseFiles.Any() ? ResolverFactory(m_Options.LicenseFiles) : this.Resolver;
                 var licensingServiceConfiguration = new LicensingServiceConfiguration(ServicesConfigurationFactory());
                 var contextProvider = ContextProviderFactory(licensingServiceConfiguration);
@@ -201,19 +209,51 @@ namespace Unity.Licensing.Client
                 // invalid groups are listed too.
                 DisplayEntitlements(resolver, contextProvider, m_Options.ShowAllEntitlements);
             }
+            else if (m_Options.SyncEntitlements)
+            {
+                var servicesConfiguration = ServicesConfigurationFactory();
+                Resolver.Context = ContextProviderFactory(new LicensingServiceConfiguration(servicesConfiguration));
+                using (var replicationService = ReplicationServiceFactory(servicesConfiguration))
+                {
+                    if (!replicationService.TryInitialize(out var errorMessage))
+                    {
+                        await m_Output.WriteLineAsync(errorMessage);
+                        return;
+                    }
+
+                    await m_Output.WriteLineAsync(await replicationService.Replicate() ? "Entitlements synced" : "Entitlement sync failed, see the log");
+                }
+            }
             else
             {
                 // Execute IPC services
-                var replicationService = ReplicationServiceFactory(ServicesConfigurationFactory());
-                var licensingServiceConfiguration = new LicensingServiceConfiguration(ServicesConfigurationFactory());
-                ILicensingOrchestrator licensingOrchestrator = LicensingOrchestratorFactory(licensingServiceConfiguration, replicationService, Resolver);
+                var servicesConfiguration = ServicesConfigurationFactory();
+                var replicationService = ReplicationServiceFactory(servicesConfiguration);
+                var licensingServiceConfiguration = new LicensingServiceConfiguration(servicesConfiguration);
+                Resolver.Context = ContextProviderFactory(licensingServiceConfiguration);
+                var clientContextConfiguration = licensingServiceConfiguration.ClientContextConfiguration;
+                var auditConfiguration = new BatchedRemoteAuditServiceConfiguration(servicesConfiguration);
+                using var remoteAuditService = auditConfiguration.IsValid
+                    ? new BatchedRemoteAuditService(auditConfiguration, PlatformHelper.IsWindows
+                        ? BatchedRemoteAuditService.DefaultWindowsUserIdentificationDataProvider
+                        : context => (context.GetValue(clientContextConfiguration.UserIdentifierKey), context.GetValue(clientContextConfiguration.MachineIdentifierKey)))
+                    : null;
+                AuditServiceAccessor.Instance = remoteAuditService == null
+                    ? new CompositeAuditService(new LoggerAuditService())
+                    : new CompositeAuditService(new LoggerAuditService(), remoteAuditService);
+                using ILicensingOrchestrator licensingOrchestrator = LicensingOrchestratorFactory(licensingServiceConfiguration, replicationService, Resolver);
+                if (!licensingOrchestrator.TryInitialize(m_Options.LicenseFiles, out var initializeError))
+                {
+                    await m_Output.WriteLineAsync(initializeError);
+                    return;
+                }
 
                 await m_Output.WriteLineAsync($"PipeName: {PlatformHelper.GetPipeFullPath(m_Options.NamedPipe)}");
                 await m_Output.WriteLineAsync("Press Ctrl+C to exit ...");
 
                 // The using block disposes the server on every exit path, including a failed
                 // start. This releases the mutex handle.
-                using (var multiClientPipeServer = new MultiClientPipeServer(m_Options.NamedPipe, new PipeHandlerFactory(), licensingOrchestrator))
+                using (var multiClientPipeServer = new MultiClientPipeServer(m_Options.NamedPipe, new ApiPipeHandlerFactory(), licensingOrchestrator))
                 {
                     Console.CancelKeyPress += (sender, args) =>
                     {

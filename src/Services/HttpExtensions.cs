@@ -29,7 +29,7 @@ namespace Unity.Licensing.Client.Services
         /// <typeparam name="TRequest">The request to serialize</typeparam>
         /// <param name="request">The object instance</param>
         /// <returns>An application/json http content</returns>
-        public static HttpContent CreateJsonRequestContent<TRequest>(TRequest request)
+        public static HttpContent CreateJsonRequestContent<TRequest>(this TRequest request)
         {
             // Uses Newtonsoft's default serializer settings, so property names follow the .NET
             // names unless the type carries JSON attributes.

@@ -48,6 +48,23 @@ namespace Unity.Licensing.Client.Configuration.PathProviders
             return licensePaths;
         }
 
+        /// <summary>
+        /// Null when no license file name stands in more than one default location; otherwise a
+        /// report that lists each such name with its paths.
+        /// </summary>
+        public static string GetConflictingLicenseLocations()
+        {
+            var conflicts = DefaultLicenseFilePaths
+                .GroupBy(Path.GetFileName)
+                .Where(group => group.Count() > 1)
+                .Select(group => $"\t{group.Key}: {string.Join(", ", group)}")
+                .ToList();
+
+            return conflicts.Count == 0
+                ? null
+                : $"Conflicting license files found in the default license locations, remove all but one of each:\n{string.Join("\n", conflicts)}";
+        }
+
         public const string LicensesDirectoryName = "licenses";
         
         private static IEnumerable<string> GetLicenseFilePaths(string directoryPath)

@@ -7,7 +7,6 @@ using System.IO;
 using System.Reflection;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
-using Unity.Licensing.Client.Logs;
 
 namespace Unity.Licensing.Client.Services.Helpers
 {
