@@ -1,0 +1,64 @@
+/*
+ * Test helper: gives each test its own data root (LICENSING_CLIENT_DATA_ROOT) and, when asked, a
+ * licensing-server stand-in on a free loopback port that the local services configuration points at.
+ */
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using Unity.Licensing.Platform.FileSystem;
+using Unity.Licensing.Server.StandIn;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Unity.Licensing.Client.Tests
+{
+    internal sealed class ClientTestRoot : IDisposable
+    {
+        public ClientTestRoot(bool withServer = true, string extraConfiguration = "")
+        {
+            Root = Path.Combine(Path.GetTempPath(), "lc-tests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Root);
+            Environment.SetEnvironmentVariable(UnityPaths.DataRootVariable, Root);
+            if (!withServer)
+            {
+                return;
+            }
+
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            Server = new LicensingServerStandIn(port);
+            Server.Start();
+            Directory.CreateDirectory(Path.GetDirectoryName(UnityPaths.ServicesConfigurationFile));
+            File.WriteAllText(UnityPaths.ServicesConfigurationFile,
+                $"{{\"servicesConfigBaseUrl\":\"{Server.BaseUrl}/config/\"{extraConfiguration}}}");
+        }
+
+        public string Root { get; }
+
+        public LicensingServerStandIn Server { get; }
+
+        public string Run(params string[] args)
+        {
+            var output = new StringWriter();
+            Program.Launch(args, output);
+            return output.ToString();
+        }
+
+        public static string ReadLog(string fileName)
+        {
+            using var stream = new FileStream(Path.Combine(AppContext.BaseDirectory, "logs", fileName), FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            return new StreamReader(stream).ReadToEnd();
+        }
+
+        public void Dispose()
+        {
+            Server?.Dispose();
+            Environment.SetEnvironmentVariable(UnityPaths.DataRootVariable, null);
+            try { Directory.Delete(Root, true); } catch (IOException) { }
+        }
+    }
+}
