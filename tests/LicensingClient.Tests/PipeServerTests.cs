@@ -16,7 +16,7 @@ namespace Unity.Licensing.Client.Tests
     {
         private sealed class PipeServer : IDisposable
         {
-            private readonly ClientTestRoot m_Root;
+            private readonly StringWriter m_Output = new StringWriter();
             private readonly Program m_Program;
             private readonly Task m_Run;
 
@@ -25,19 +25,17 @@ namespace Unity.Licensing.Client.Tests
                 // Program.Launch does this before any mode runs; the pipe mode is started without
                 // Launch here so that the test can signal ShouldExit in place of Ctrl+C.
                 LoggerAuditService.ConfigureLogging();
-                m_Root = new ClientTestRoot(extraConfiguration: extraConfiguration);
+                Root = new ClientTestRoot(extraConfiguration: extraConfiguration);
                 PipeName = "lc-test-" + Guid.NewGuid().ToString("N");
-                m_Program = new Program(Options(PipeName), Output);
+                m_Program = new Program(Options(PipeName), TextWriter.Synchronized(m_Output));
                 m_Run = Task.Run(() => m_Program.RunAsync());
                 Client = new NamedPipeClientStream(".", PipeName, PipeDirection.InOut);
                 Client.Connect(10000);
             }
 
             public string PipeName { get; }
-            private readonly StringWriter m_Text = new StringWriter();
-            public TextWriter Output => TextWriter.Synchronized(m_Text);
             public NamedPipeClientStream Client { get; }
-            public ClientTestRoot Root => m_Root;
+            public ClientTestRoot Root { get; }
 
             public JObject Send(string message)
             {
@@ -53,22 +51,31 @@ namespace Unity.Licensing.Client.Tests
                 return JObject.Parse(Encoding.UTF8.GetString(reply.ToArray()));
             }
 
-            public string Stop()
+            /// <summary>
+            /// Disconnects, signals ShouldExit as the Ctrl+C handler does, and tells whether the
+            /// program finished in time.
+            /// </summary>
+            private bool Exit()
             {
                 Client.Dispose();
                 m_Program.ShouldExit.Set();
-                Assert.True(m_Run.Wait(TimeSpan.FromSeconds(20)));
-                return m_Text.ToString();
+                return m_Run.Wait(TimeSpan.FromSeconds(20));
+            }
+
+            public string Stop()
+            {
+                Assert.True(Exit());
+                return m_Output.ToString();
             }
 
             public void Dispose()
             {
-                Client.Dispose();
-                m_Program.ShouldExit.Set();
-                m_Run.Wait(TimeSpan.FromSeconds(20));
-                m_Root.Dispose();
+                Exit();
+                Root.Dispose();
             }
         }
+
+        private const string Handshake = "{\"messageType\":\"HandshakeRequest\",\"protocolVersion\":\"1.0\",\"userAgent\":\"test\"}";
 
         internal static Options Options(string pipeName) => new Options { NamedPipe = pipeName, LicenseFiles = Array.Empty<string>() };
 
@@ -88,7 +95,7 @@ namespace Unity.Licensing.Client.Tests
         {
             using var server = new PipeServer();
 
-            var reply = server.Send("{\"messageType\":\"HandshakeRequest\",\"protocolVersion\":\"1.0\",\"userAgent\":\"test\"}");
+            var reply = server.Send(Handshake);
 
             Assert.Equal(200, (int)reply["responseCode"]);
             Assert.Equal(32, ((string)reply["sessionId"]).Length);
@@ -103,7 +110,7 @@ namespace Unity.Licensing.Client.Tests
         public void RequestsAreAnsweredWithTheirStatusCodes()
         {
             using var server = new PipeServer();
-            server.Send("{\"messageType\":\"HandshakeRequest\",\"protocolVersion\":\"1.0\",\"userAgent\":\"test\"}");
+            server.Send(Handshake);
 
             var found = server.Send("{\"messageType\":\"EntitlementsRequest\",\"entitlements\":[\"com.example.feature\"]}");
             Assert.Equal(200, (int)found["responseCode"]);
@@ -119,7 +126,7 @@ namespace Unity.Licensing.Client.Tests
         public void AuditsOfEntitlementRequestsReachTheLicensingServer()
         {
             using var server = new PipeServer(",\"RemoteAuditPublisherAutomaticPostPeriod\":\"00:00:01\"");
-            server.Send("{\"messageType\":\"HandshakeRequest\",\"protocolVersion\":\"1.0\",\"userAgent\":\"test\"}");
+            server.Send(Handshake);
 
             var entitlement = "com.example." + Guid.NewGuid().ToString("N");
 
