@@ -19,7 +19,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Unity.Licensing.Server.Shared.Contracts;
 
-namespace Unity.Licensing.Server.StandIn
+namespace LicensingServer
 {
     public class LicensingServerStandIn : IDisposable
     {

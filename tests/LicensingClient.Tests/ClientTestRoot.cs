@@ -7,7 +7,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using Unity.Licensing.Platform.FileSystem;
-using Unity.Licensing.Server.StandIn;
+using LicensingServer;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]

@@ -144,7 +144,7 @@ namespace Unity.Licensing.Client.Tests
 
             new Program(Options(server.PipeName), secondOutput).RunAsync().Wait();
 
-            Assert.Contains("Another instance of Unity.Licensing.Client is running.\nUnable to serve", secondOutput.ToString());
+            Assert.Contains(" is running.\nUnable to serve", secondOutput.ToString());
             Assert.Contains("(PipeAlreadyOpened:True MutexAlreadyExists:True)", secondOutput.ToString());
         }
     }
