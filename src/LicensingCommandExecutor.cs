@@ -175,7 +175,7 @@ namespace Unity.Licensing.Client
                     // raw body is printed; otherwise the line is "[Title]: Detail". A body that is
                     // not valid JSON is printed raw.
                     var details = JsonConvert.DeserializeObject<ProblemDetails>(originalResponseContent);
-                    if (string.IsNullOrWhiteSpace(details.Title) && string.IsNullOrWhiteSpace(details.Detail))
+                    if (string.IsNullOrWhiteSpace(details?.Title) && string.IsNullOrWhiteSpace(details?.Detail))
                     {
                         m_Output.WriteLine(originalResponseContent);
                     }
@@ -190,7 +190,7 @@ namespace Unity.Licensing.Client
                 }
 
                 // Restore response content (read only once from original stream)
-                response.Content = new StringContent(originalResponseContent, Encoding.UTF8, response.Content.Headers.ContentType.MediaType);
+                response.Content = new StringContent(originalResponseContent, Encoding.UTF8, response.Content.Headers.ContentType?.MediaType);
 
                 return response;
             }

@@ -2,7 +2,7 @@
  * Base class for one client connection on the pipe. It wraps the stream in a message reader and
  * writer and runs a background thread that reads framed messages, passing each to the subclass's
  * HandleRequest until the client disconnects or the stream fails. When that loop ends,
- * OnDisconnect runs and the reader is disposed. Dispose closes the reader, writer and stream, then
+ * OnDisconnect runs and the reader and stream are disposed. Dispose closes the reader, writer and stream, then
  * joins the thread. Responses go out through SendResponse on whatever thread calls it.
  */
 using System;
@@ -95,6 +95,7 @@ namespace Unity.Licensing.Client
             OnDisconnect();
 
             m_MessageReader.Dispose();
+            m_PipeStream.Dispose();
         }
 
         protected abstract void OnDisconnect();
@@ -102,18 +103,17 @@ namespace Unity.Licensing.Client
         public abstract void HandleRequest(byte[] messageBytes);
 
         /// <summary>
-        /// count defaults to the full buffer length.
+        /// count defaults to the rest of the buffer after offset.
         /// </summary>
         public void SendResponse(byte[] responseBuffer, int offset = 0, int? count = null)
         {
-            Write(responseBuffer, 0, count ?? responseBuffer.Length);
+            Write(responseBuffer, offset, count ?? responseBuffer.Length - offset);
         }
 
         private void Write(byte[] buffer, int index, int length)
         {
-            // The logged size is length minus index. Since SendResponse passes index 0, it equals
-            // length.
-            var lengthToWrite = length - index;
+            // length is the number of bytes taken from index on.
+            var lengthToWrite = length;
             if (m_Log.IsDebugEnabled)
             {
                 m_Log.Debug($"Sending {lengthToWrite} bytes to client ...");

@@ -80,20 +80,24 @@ namespace Unity.Licensing.Client.Audit
         }
 
         /// <summary>
-        /// Timer callback; the state argument is not used.
+        /// Timer callback; the state argument is not used. It returns once its post is done.
         /// </summary>
         internal void OnTick(object obj)
         {
-            m_BatchAuditPublisher.PostQueue();
+            m_BatchAuditPublisher.PostQueue().Wait();
         }
 
         /// <summary>
-        /// The timer is disposed first so that no further ticks start, then the publisher flushes
-        /// the remaining audits.
+        /// The timer is disposed first and a tick that is still posting is waited for, then the
+        /// publisher flushes the remaining audits.
         /// </summary>
         public void Dispose()
         {
-            m_Timer.Dispose();
+            using (var ticksDone = new ManualResetEvent(false))
+            {
+                m_Timer.Dispose(ticksDone);
+                ticksDone.WaitOne();
+            }
             m_BatchAuditPublisher.Dispose();
         }
 
@@ -131,30 +135,35 @@ namespace Unity.Licensing.Client.Audit
                     return 0;
                 }
 
-                // Tuple equality compares both strings case-sensitively; a change flushes the
-                // previous identity's audits before switching, so batches never mix users or
-                // machines.
-                if (!m_CurrentClientContext.Equals(userIdentificationData))
+                // The lock keeps a flush on the timer thread from taking the list or the identity
+                // half way through this enqueue.
+                lock (m_Lock)
                 {
-                    PostQueue();
-                    m_CurrentClientContext = userIdentificationData;
+                    // Tuple equality compares both strings case-sensitively; a change flushes the
+                    // previous identity's audits before switching, so batches never mix users or
+                    // machines.
+                    if (!m_CurrentClientContext.Equals(userIdentificationData))
+                    {
+                        PostQueue();
+                        m_CurrentClientContext = userIdentificationData;
+                    }
+
+                    var entitlement = new EntitlementAudit()
+                    {
+                        AuditTimestampUtc = DateTime.UtcNow,
+                        ContextId = contextId.ToString(),
+                        SessionId = pipeContext.SessionId.ToString(),
+                        ProtocolVersion = pipeContext.ProtocolVersion,
+                        UserAgent = pipeContext.UserAgent,
+                        Entitlement = requestedEntitlement,
+                        HasBeenGranted = hasBeenGranted,
+                        EntitlementGroupId = entitlementGroupId
+                    };
+                    m_Batch.Add(entitlement);
+
+                    // The returned size lets the caller decide when to flush.
+                    return m_Batch.Count;
                 }
-
-                var entitlement = new EntitlementAudit()
-                {
-                    AuditTimestampUtc = DateTime.UtcNow,
-                    ContextId = contextId.ToString(),
-                    SessionId = pipeContext.SessionId.ToString(),
-                    ProtocolVersion = pipeContext.ProtocolVersion,
-                    UserAgent = pipeContext.UserAgent,
-                    Entitlement = requestedEntitlement,
-                    HasBeenGranted = hasBeenGranted,
-                    EntitlementGroupId = entitlementGroupId
-                };
-                m_Batch.Add(entitlement);
-
-                // The returned size lets the caller decide when to flush.
-                return m_Batch.Count;
             }
 
             /// <summary>
@@ -194,13 +203,13 @@ namespace Unity.Licensing.Client.Audit
             }
 
             /// <summary>
-            /// Marks the publisher as disposing and posts the remaining audits; the HttpClient is
-            /// disposed only after that post finishes, while the caller has already returned.
+            /// Marks the publisher as disposing and posts the remaining audits; the caller returns,
+            /// and the HttpClient is disposed, only after that post finishes.
             /// </summary>
-            public async void Dispose()
+            public void Dispose()
             {
                 m_Disposing = true;
-                await PostQueue();
+                PostQueue().GetAwaiter().GetResult();
                 m_HttpClient.Dispose();
             }
         }

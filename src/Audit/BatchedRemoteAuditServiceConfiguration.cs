@@ -15,9 +15,9 @@ namespace Unity.Licensing.Client.Audit
             if (configuration.TryGetConfiguration<string>("RemoteAuditPublisherEntitlementBaseUrl", out var baseUrlString))
             {
                 var baseUrlBuilder = new UriBuilder(baseUrlString);
-                // Appends to the existing path, so a base path of /api becomes
-                // /api/v1/audit/entitlements.
-                baseUrlBuilder.Path += "/v1/audit/entitlements";
+                // Appends to the existing path without its trailing slash, so a base path of /api
+                // or /api/ becomes /api/v1/audit/entitlements.
+                baseUrlBuilder.Path = baseUrlBuilder.Path.TrimEnd('/') + "/v1/audit/entitlements";
 
                 RemoteUri = baseUrlBuilder.Uri;
                 IsValid = true;

@@ -106,7 +106,10 @@ namespace Unity.Licensing.Client.Communication
                     var userName = "UnknownUser";
                     // The user name comes from the entitlement resolver's context when there is
                     // one; otherwise the UnknownUser placeholder is logged.
-                    StatefulEntitlementResolver.Instance.Context?.TryGetValue("ActiveDirectoryUser", out userName);
+                    if (StatefulEntitlementResolver.Instance.Context?.TryGetValue("ActiveDirectoryUser", out var contextUserName) == true)
+                    {
+                        userName = contextUserName;
+                    }
                     m_Log.Debug($"[Request] {userName} {PipeContext.UserAgent} (LocalIPC/{PipeContext.ProtocolVersion}) {requestType} {responseCode} {responseBytes.Length}");
                 }                
             }

@@ -19,11 +19,12 @@ namespace Unity.Licensing.Client.Communication
         private IDictionary<string, Type> m_MessageTypeMap = new Dictionary<string, Type>();
         /// <summary>
         /// Shared by every instance; camel case makes the MessageType property come out as the
-        /// messageType key that Deserialize reads.
+        /// messageType key that Deserialize reads. Dictionary keys, such as entitlement and context
+        /// names, are written as they are.
         /// </summary>
         private static readonly JsonSerializerSettings k_JsonSettings = new JsonSerializerSettings()
         {
-            ContractResolver = new CamelCasePropertyNamesContractResolver(),
+            ContractResolver = new DefaultContractResolver { NamingStrategy = new CamelCaseNamingStrategy() },
             NullValueHandling = NullValueHandling.Ignore
         };
         

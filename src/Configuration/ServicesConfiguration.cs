@@ -118,7 +118,9 @@ namespace Unity.Licensing.Client.Configuration
 
         /// <summary>
         /// Timer callback. Before initialization or after disposal it returns quietly instead of
-        /// throwing, since nothing on the timer thread would catch an exception.
+        /// throwing, since nothing on the timer thread would catch an exception. A local file that
+        /// cannot be read keeps the previous values until the next poll, and a Dispose that lands
+        /// during the reload ends it quietly.
         /// </summary>
         private void OnPollingTimer(object o)
         {
@@ -127,7 +129,17 @@ namespace Unity.Licensing.Client.Configuration
                 return;
             }
             
-            LoadConfigurations();
+            try
+            {
+                LoadConfigurations();
+            }
+            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
+            {
+                k_Log.Warn($"Unable to read local configuration at {UnityPaths.ServicesConfigurationFile}, keeping the previous values.", e);
+            }
+            catch (ObjectDisposedException) when (m_IsDisposed)
+            {
+            }
         }
 
         /// <summary>
@@ -267,7 +279,7 @@ namespace Unity.Licensing.Client.Configuration
                 }
 
                 // Only JSON errors below are caught; an I/O error from this read reaches the
-                // caller.
+                // caller (Initialize, or the polling timer, which logs it).
                 var localConfigContent = File.ReadAllText(UnityPaths.ServicesConfigurationFile);
 
                 try
@@ -323,7 +335,7 @@ namespace Unity.Licensing.Client.Configuration
                 // configuration that corresponds to this client's running environment (i.e. dev/production)
                 var serviceEnvConfigUri =
                     new Uri(serviceConfigBaseUri,
-                        $"{serviceConfigBaseUri.AbsolutePath}/{PlatformHelper.CurrentEnvironment}");
+                        $"{serviceConfigBaseUri.AbsolutePath.TrimEnd('/')}/{PlatformHelper.CurrentEnvironment}");
 
                 try
                 {

@@ -18,8 +18,10 @@ using Unity.Licensing.EntitlementResolver;
 using Unity.Licensing.Server.Shared.Contracts;
 using Unity.Licensing.EntitlementResolver.License;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace Unity.Licensing.Client.Services
@@ -35,8 +37,11 @@ namespace Unity.Licensing.Client.Services
         private readonly IReplicationService m_ReplicationService;
         private readonly StatefulEntitlementResolver m_ResolverContainer;
 
-        // We keep track of active leases and their next renew moment
+        // We keep track of active leases and their next renew moment; renewals on scheduler threads
+        // and client threads use it at the same time.
         private readonly IDictionary<string, TrackedLease> m_TrackedLeasesByToken;
+        // One EnsureLicense at a time, so a renewal and a handshake cannot both acquire a lease
+        private readonly SemaphoreSlim m_EnsureLicenseLock = new SemaphoreSlim(1, 1);
         // We keep track of active sessions so on last session disconnect we can return the active lease
         private readonly ISet<Guid> m_ActiveSessionIds;
 
@@ -80,7 +85,7 @@ namespace Unity.Licensing.Client.Services
             m_ReplicationService = replicationService;
             m_ResolverContainer = resolverContainer;
 
-            m_TrackedLeasesByToken = new Dictionary<string, TrackedLease>();
+            m_TrackedLeasesByToken = new ConcurrentDictionary<string, TrackedLease>();
             m_ActiveSessionIds = new HashSet<Guid>();
 
             OnResolverUpdated += () =>
@@ -148,57 +153,72 @@ namespace Unity.Licensing.Client.Services
             // untracked.
             EnsureLicense().ConfigureAwait(false).GetAwaiter().GetResult();
 
-            m_ActiveSessionIds.Add(pipeContext.SessionId);
+            lock (m_ActiveSessionIds)
+            {
+                m_ActiveSessionIds.Add(pipeContext.SessionId);
+            }
         }
 
         public void OnClientDisconnected(IPipeContext pipeContext)
         {
             // Removing an unknown session id does nothing, but the count check still runs, so a
-            // disconnect with no registered sessions also returns the leases.
-            m_ActiveSessionIds.Remove(pipeContext.SessionId);
-
-            if (m_ActiveSessionIds.Count == 0)
+            // disconnect with no registered sessions also returns the leases. Each client has its
+            // own thread, so the set is only used under its lock.
+            lock (m_ActiveSessionIds)
             {
-                // Last session of floating license user = last client disconnected
-                k_Log.Info("Last licensing session ended. Returning floating lease");
-                ReturnActiveLeases();
-                UpdateResolver();
+                m_ActiveSessionIds.Remove(pipeContext.SessionId);
+
+                if (m_ActiveSessionIds.Count == 0)
+                {
+                    // Last session of floating license user = last client disconnected
+                    k_Log.Info("Last licensing session ended. Returning floating lease");
+                    ReturnActiveLeases();
+                    UpdateResolver();
+                }
             }
         }
 
         private async Task EnsureLicense()
         {
-            // Inactive leases count here too (see TrackedLease.IsActive), so no new lease is
-            // requested while one is still held.
-            var hasActiveLease = m_TrackedLeasesByToken.Values.Any(trackedLease => trackedLease.IsActive);
-
-            if (m_RemoteLicensingEnabled && !hasActiveLease)
+            await m_EnsureLicenseLock.WaitAsync();
+            try
             {
-                var lease = await m_LicensingService.AcquireFloatingLease();
-                if (lease == null)
+                // Inactive leases count here too (see TrackedLease.IsActive), so no new lease is
+                // requested while one is still held.
+                var hasActiveLease = m_TrackedLeasesByToken.Values.Any(trackedLease => trackedLease.IsActive);
+
+                if (m_RemoteLicensingEnabled && !hasActiveLease)
                 {
-                    k_Log.Error("Unable to acquire floating license lease");
-                    UpdateResolver();
-                    return;
+                    var lease = await m_LicensingService.AcquireFloatingLease();
+                    if (lease == null)
+                    {
+                        k_Log.Error("Unable to acquire floating license lease");
+                        UpdateResolver();
+                        return;
+                    }
+
+                    // This will keep track of the lease (if it's not already tracked)
+                    GetOrTrackLease(lease);
+
+                    // The resolver is only rebuilt after replication succeeds; on failure the lease
+                    // stays tracked and scheduled, and the current resolver is kept.
+                    var successfulReplication = await m_ReplicationService.Replicate();
+                    if (successfulReplication)
+                    {
+                        UpdateResolver();
+                    }
                 }
-
-                // This will keep track of the lease (if it's not already tracked)
-                GetOrTrackLease(lease);
-
-                // The resolver is only rebuilt after replication succeeds; on failure the lease
-                // stays tracked and scheduled, and the current resolver is kept.
-                var successfulReplication = await m_ReplicationService.Replicate();
-                if (successfulReplication)
+                else
                 {
+                    // We need to update the resolver
+                    // in case the license files changed while the only session is the current one.
+                    // e.g. user sets ServiceLicensePath = someDir but the license file is not there yet.
                     UpdateResolver();
                 }
             }
-            else
+            finally
             {
-                // We need to update the resolver
-                // in case the license files changed while the only session is the current one.
-                // e.g. user sets ServiceLicensePath = someDir but the license file is not there yet.
-                UpdateResolver();
+                m_EnsureLicenseLock.Release();
             }
         }
 

@@ -85,7 +85,7 @@ namespace Unity.Licensing.Client.Services
                     var problemDetails = JsonConvert.DeserializeObject<ProblemDetails>(content);
                     // Both Title and Detail must be non-blank; otherwise the default format is
                     // used.
-                    if (!string.IsNullOrWhiteSpace(problemDetails.Title) && !string.IsNullOrWhiteSpace(problemDetails.Detail))
+                    if (!string.IsNullOrWhiteSpace(problemDetails?.Title) && !string.IsNullOrWhiteSpace(problemDetails?.Detail))
                     {
                         return $"[{response.StatusCode} | [Problem detail: Title: {problemDetails.Title}, Detail: {problemDetails.Detail}]]";
                     }

@@ -27,6 +27,11 @@ namespace Unity.Licensing.Client.Services
         private readonly Func<Task<TimeSpan>> m_Ticker;
         private readonly TimeSpan m_DefaultDueTime;
         private readonly Timer m_Timer;
+        /// <summary>
+        /// Held while m_Disposed is checked and the timer is re-armed or disposed, so a Dispose on
+        /// another thread cannot land between the two.
+        /// </summary>
+        private readonly object m_Lock = new object();
         private bool m_Disposed;
 
         public Scheduler(string name, Func<Task<TimeSpan>> ticker, TimeSpan dueTime)
@@ -43,16 +48,19 @@ namespace Unity.Licensing.Client.Services
         
         private void Schedule(TimeSpan dueTime)
         {
-            if (dueTime == Never)
+            lock (m_Lock)
             {
-                m_Timer.Dispose();
-                m_Disposed = true;
-                return;
+                if (dueTime == Never)
+                {
+                    m_Timer.Dispose();
+                    m_Disposed = true;
+                    return;
+                }
+                // The infinite period makes each arming fire once; the next arming only happens after
+                // the callback finishes.
+                if(!m_Disposed)
+                    m_Timer.Change(dueTime, Timeout.InfiniteTimeSpan);
             }
-            // The infinite period makes each arming fire once; the next arming only happens after
-            // the callback finishes.
-            if(!m_Disposed)
-                m_Timer.Change(dueTime, Timeout.InfiniteTimeSpan);
         }
 
         // Async void ok for event handler pattern
@@ -81,10 +89,13 @@ namespace Unity.Licensing.Client.Services
 
         public void Dispose()
         {
-            if (!m_Disposed)
+            lock (m_Lock)
             {
-                m_Timer.Dispose();
-                m_Disposed = true;
+                if (!m_Disposed)
+                {
+                    m_Timer.Dispose();
+                    m_Disposed = true;
+                }
             }
         }
     }

@@ -81,8 +81,7 @@ namespace LicensingServer
         private void Answer(HttpListenerContext context)
         {
             var request = context.Request;
-            // The client joins some paths with a doubled slash (e.g. /config//production).
-            var path = Regex.Replace(request.Url.AbsolutePath, "/{2,}", "/").TrimEnd('/');
+            var path = request.Url.AbsolutePath.TrimEnd('/');
             string body;
             using (var reader = new StreamReader(request.InputStream, Encoding.UTF8))
             {
@@ -92,7 +91,7 @@ namespace LicensingServer
             Requests.Enqueue($"{request.HttpMethod} {path}");
             m_Log.WriteLine($"{request.HttpMethod} {request.Url.AbsolutePath} {body}");
 
-            if (request.HttpMethod == "GET" && path.StartsWith("/config/", StringComparison.Ordinal))
+            if (request.HttpMethod == "GET" && Regex.IsMatch(path, "^/config/[^/]+$"))
             {
                 var configuration = new JObject
                 {

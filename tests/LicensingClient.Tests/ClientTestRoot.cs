@@ -26,15 +26,27 @@ namespace Unity.Licensing.Client.Tests
                 return;
             }
 
+            Server = new LicensingServerStandIn(FreePort());
+            Server.Start();
+            Configure($"\"servicesConfigBaseUrl\":\"{Server.BaseUrl}/config/\"{extraConfiguration}");
+        }
+
+        public static int FreePort()
+        {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             var port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
-            Server = new LicensingServerStandIn(port);
-            Server.Start();
+            return port;
+        }
+
+        /// <summary>
+        /// Writes the local services configuration with these JSON members.
+        /// </summary>
+        public static void Configure(string members)
+        {
             Directory.CreateDirectory(Path.GetDirectoryName(UnityPaths.ServicesConfigurationFile));
-            File.WriteAllText(UnityPaths.ServicesConfigurationFile,
-                $"{{\"servicesConfigBaseUrl\":\"{Server.BaseUrl}/config/\"{extraConfiguration}}}");
+            File.WriteAllText(UnityPaths.ServicesConfigurationFile, "{" + members + "}");
         }
 
         public string Root { get; }

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Security.Cryptography.Xml;
@@ -93,6 +94,24 @@ namespace Unity.Licensing.Client.Tests
 
             Assert.Contains("Entitlement sync failed, see the log", output);
             Assert.Contains("POST /v1/license/sync", root.Server.Requests.ToArray());
+        }
+
+        [Fact]
+        public void SyncEntitlementsExtractsAnArchiveWithFoldersAgain()
+        {
+            using var root = new ClientTestRoot(withServer: false);
+            var archive = new MemoryStream();
+            using (var zip = new ZipArchive(archive, ZipArchiveMode.Create, true))
+            {
+                zip.CreateEntry("group/");
+                using var writer = new StreamWriter(zip.CreateEntry("group/note.txt").Open());
+                writer.Write("synced");
+            }
+            using var server = new FixedAnswerServer(200, "application/zip", archive.ToArray());
+
+            Assert.Contains("Entitlements synced", root.Run("--syncEntitlements"));
+            Assert.Contains("Entitlements synced", root.Run("--syncEntitlements"));
+            Assert.Equal("synced", File.ReadAllText(Path.Combine(UnityPaths.UnityUserDirectory, "licenses", "group", "note.txt")));
         }
 
         [Fact]

@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using System.Linq;
 using Xunit;
 
@@ -18,6 +20,21 @@ namespace Unity.Licensing.Client.Tests
             Assert.Contains("Error [403 Forbidden] received from: " + root.Server.BaseUrl + "/v1/license/floating", output);
             Assert.Contains("[Refused]: This licensing server stand-in grants no license.", output);
             Assert.Contains(expectedRequest, root.Server.Requests.ToArray());
+        }
+
+        [Theory]
+        [InlineData(null)]
+        [InlineData("application/problem+json")]
+        public void LeaseCommandPrintsAnErrorResponseWithNoBody(string contentType)
+        {
+            using var root = new ClientTestRoot(withServer: false);
+            using var server = new FixedAnswerServer(500, contentType, Array.Empty<byte>());
+            var logLength = File.Exists(Path.Combine(AppContext.BaseDirectory, "logs", "client.log")) ? ClientTestRoot.ReadLog("client.log").Length : 0;
+
+            var output = root.Run("--acquire-floating");
+
+            Assert.Contains("Error [500 Internal Server Error] received from: " + server.BaseUrl + "/v1/license/floating", output);
+            Assert.DoesNotContain("Exception caught", ClientTestRoot.ReadLog("client.log").Substring(logLength));
         }
 
         [Fact]

@@ -99,7 +99,7 @@ namespace Unity.Licensing.Client.Tests
 
             Assert.Equal(200, (int)reply["responseCode"]);
             Assert.Equal(32, ((string)reply["sessionId"]).Length);
-            Assert.Contains(Environment.UserName, ((JObject)reply["context"]).Properties().Select(p => (string)p.Value));
+            Assert.Equal(Environment.UserName, (string)reply["context"]["EnvironmentUser"]);
             WaitFor(() => server.Root.Server.Requests.Contains("POST /v1/license/floating"));
             var output = server.Stop();
             Assert.Contains("PipeName: ", output);
@@ -134,6 +134,19 @@ namespace Unity.Licensing.Client.Tests
 
             WaitFor(() => server.Root.Server.AuditBatches.Any(batch => batch.Audits.Any(audit => audit.Entitlement == entitlement && !audit.HasBeenGranted)));
             Assert.Contains("Entitlement requested: [" + entitlement + "]", ClientTestRoot.ReadLog("audit.log"));
+        }
+
+        [Fact]
+        public void AuditsStillQueuedAtShutdownReachTheLicensingServer()
+        {
+            using var server = new PipeServer(",\"RemoteAuditPublisherAutomaticPostPeriod\":\"01:00:00\"");
+            server.Send(Handshake);
+            var entitlement = "com.example." + Guid.NewGuid().ToString("N");
+            server.Send("{\"messageType\":\"EntitlementsRequest\",\"entitlements\":[\"" + entitlement + "\"]}");
+
+            server.Stop();
+
+            Assert.Contains(server.Root.Server.AuditBatches, batch => batch.Audits.Any(audit => audit.Entitlement == entitlement));
         }
 
         [Fact]

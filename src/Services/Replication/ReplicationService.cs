@@ -196,10 +196,13 @@ namespace Unity.Licensing.Client.Services.Replication
                     }
 
                     // Entries with an empty Name are directory entries; a missing directory is
-                    // created and no data is copied.
-                    if (entry.Name == string.Empty && !Directory.Exists(entryFullPath))
+                    // created, an existing one is kept, and no data is copied.
+                    if (entry.Name == string.Empty)
                     {
-                        Directory.CreateDirectory(entryFullPath);
+                        if (!Directory.Exists(entryFullPath))
+                        {
+                            Directory.CreateDirectory(entryFullPath);
+                        }
                         continue;
                     }
 
