@@ -60,9 +60,18 @@ namespace Unity.Licensing.Client.Tests
             return output.ToString();
         }
 
+        /// <summary>
+        /// A log that has not been written yet reads as empty.
+        /// </summary>
         public static string ReadLog(string fileName)
         {
-            using var stream = new FileStream(Path.Combine(AppContext.BaseDirectory, "logs", fileName), FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            var path = Path.Combine(AppContext.BaseDirectory, "logs", fileName);
+            if (!File.Exists(path))
+            {
+                return string.Empty;
+            }
+
+            using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
             return new StreamReader(stream).ReadToEnd();
         }
 

@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using Xunit;
 
@@ -29,7 +28,7 @@ namespace Unity.Licensing.Client.Tests
         {
             using var root = new ClientTestRoot(withServer: false);
             using var server = new FixedAnswerServer(500, contentType, Array.Empty<byte>());
-            var logLength = File.Exists(Path.Combine(AppContext.BaseDirectory, "logs", "client.log")) ? ClientTestRoot.ReadLog("client.log").Length : 0;
+            var logLength = ClientTestRoot.ReadLog("client.log").Length;
 
             var output = root.Run("--acquire-floating");
 
