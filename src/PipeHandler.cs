@@ -70,9 +70,9 @@ namespace Unity.Licensing.Client
             {
                 // Each iteration yields one complete message. The loop ends normally when the
                 // reader reports the end of the stream.
-                foreach (byte[] r in m_MessageReader.GetMessages())
+                foreach (byte[] messageBytes in m_MessageReader.GetMessages())
                 {
-                    HandleRequest(r);
+                    HandleRequest(messageBytes);
                 }
 
                 m_Log.Info($"Detected client disconnect");

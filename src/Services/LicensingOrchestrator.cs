@@ -293,12 +293,12 @@ namespace Unity.Licensing.Client.Services
                 return trackedLease;
             }
 
-            var trackedLeaseToken = new TrackedLease(lease);
-            m_TrackedLeasesByToken.Add(leaseToken, trackedLeaseToken);
+            var newTrackedLease = new TrackedLease(lease);
+            m_TrackedLeasesByToken.Add(leaseToken, newTrackedLease);
 
-            ScheduleRenew(trackedLeaseToken);
+            ScheduleRenew(newTrackedLease);
 
-            return trackedLeaseToken;
+            return newTrackedLease;
         }
 
         private void ScheduleRenew(TrackedLease trackedLease)

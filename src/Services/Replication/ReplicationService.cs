@@ -36,9 +36,9 @@ namespace Unity.Licensing.Client.Services.Replication
         /// </summary>
         private DateTimeOffset m_LastResponseTimestamp;
 
-        public ReplicationService(ReplicationServiceConfiguration sc, HttpMessageHandler httpMessageHandler = null)
+        public ReplicationService(ReplicationServiceConfiguration replicationConfiguration, HttpMessageHandler httpMessageHandler = null)
         {
-            m_ReplicationConfiguration = sc;
+            m_ReplicationConfiguration = replicationConfiguration;
             // Requests pass through the logging handler first; a caller-supplied handler replaces
             // the default HttpClientHandler underneath it.
             m_HttpClient = new HttpClient(new LoggingHttpHandler<ReplicationService>(httpMessageHandler ?? new HttpClientHandler()));
