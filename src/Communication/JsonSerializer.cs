@@ -53,9 +53,9 @@ namespace Unity.Licensing.Client.Communication
             {
                 [HandshakeRequest.RequestMessageType] = typeof(HandshakeRequest),
                 [ApiException.MessageType] = typeof(Response),
-                ["HandshakeResponse"] = typeof(HandshakeResponse),
+                [HandshakeResponse.ResponseMessageType] = typeof(HandshakeResponse),
                 [EntitlementsRequest.RequestMessageType] = typeof(EntitlementsRequest),
-                ["EntitlementsResponse"] = typeof(EntitlementsResponse)
+                [EntitlementsResponse.ResponseMessageType] = typeof(EntitlementsResponse)
             };
         }
         
@@ -71,8 +71,7 @@ namespace Unity.Licensing.Client.Communication
         public byte[] Serialize<T>(T obj)
         {
             var json = JsonConvert.SerializeObject(obj, k_JsonSettings);
-            var bytes = Encoding.GetBytes(json);
-            return bytes;
+            return Encoding.GetBytes(json);
         }
 
         /// <summary>

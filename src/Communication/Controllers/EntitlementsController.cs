@@ -112,7 +112,7 @@ namespace Unity.Licensing.Client.Communication.Controllers
                     foreach (var entitlement in group.Entitlements)
                     {
                         var entitlementId = entitlement.Identifier;
-                        if (!entitlements.ContainsKey(entitlement.Identifier))
+                        if (!entitlements.ContainsKey(entitlementId))
                         {
                             entitlements.Add(entitlementId, group.Identifier);
                         }

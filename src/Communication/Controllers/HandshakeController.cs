@@ -24,7 +24,7 @@ namespace Unity.Licensing.Client.Communication.Controllers
 
         public override Response HandleRequest(HandshakeRequest request)
         {
-            if (request.ProtocolVersion != "1.0")
+            if (request.ProtocolVersion != IpcConst.ProtocolVersion)
             {
                 throw new ApiException(505, "Unsupported protocol version. Current version is: 1.0");
             }
