@@ -113,17 +113,16 @@ namespace Unity.Licensing.Client
         private void Write(byte[] buffer, int index, int length)
         {
             // length is the number of bytes taken from index on.
-            var lengthToWrite = length;
             if (m_Log.IsDebugEnabled)
             {
-                m_Log.Debug($"Sending {lengthToWrite} bytes to client ...");
+                m_Log.Debug($"Sending {length} bytes to client ...");
             }
 
             m_MessageWriter.WriteMessage(buffer, index, length);
 
             if (m_Log.IsDebugEnabled)
             {
-                m_Log.Debug($"{lengthToWrite} bytes sent to client ");
+                m_Log.Debug($"{length} bytes sent to client ");
             }
         }
 

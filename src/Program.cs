@@ -144,7 +144,7 @@ namespace Unity.Licensing.Client
 
         private static ILicensingOrchestrator DefaultLicensingOrchestratorFactory(LicensingServiceConfiguration licensingServiceConfiguration, IReplicationService replicationService, StatefulEntitlementResolver resolver)
         {
-            return new LicensingOrchestrator(new LicensingService(licensingServiceConfiguration, new HttpClient(new LoggingHttpHandler<Services.Licensing.LicensingService>(new HttpClientHandler())), true), replicationService, resolver);
+            return new LicensingOrchestrator(new LicensingService(licensingServiceConfiguration, new HttpClient(new LoggingHttpHandler<LicensingService>(new HttpClientHandler())), true), replicationService, resolver);
         }
 
         public void Run()

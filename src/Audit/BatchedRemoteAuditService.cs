@@ -69,11 +69,11 @@ namespace Unity.Licensing.Client.Audit
         {
             if (!context.TryGetValue("ActiveDirectoryUser", out var userId))
             {
-                throw new KeyNotFoundException($"Key '{"ActiveDirectoryUser"}' not found in context");
+                throw new KeyNotFoundException("Key 'ActiveDirectoryUser' not found in context");
             }
             if (!context.TryGetValue("Legacy.MachineBinding2", out var machineId))
             {
-                throw new KeyNotFoundException($"Key '{"Legacy.MachineBinding2"}' not found in context");
+                throw new KeyNotFoundException("Key 'Legacy.MachineBinding2' not found in context");
             }
 
             return (userId, machineId);

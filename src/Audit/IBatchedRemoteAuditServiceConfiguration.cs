@@ -3,7 +3,6 @@
  * validity flag.
  */
 using System;
-using Unity.Licensing.Client.Audit;
 
 namespace Unity.Licensing.Client.Audit
 {

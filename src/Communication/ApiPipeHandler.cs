@@ -143,8 +143,7 @@ namespace Unity.Licensing.Client.Communication
             try
             {
                 var controller = controllerFactory();
-                Response responseMessage = controller.HandleRequest(requestMessage);
-                return responseMessage;
+                return controller.HandleRequest(requestMessage);
             }
             catch (ApiException e)
             {

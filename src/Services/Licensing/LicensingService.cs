@@ -55,7 +55,7 @@ namespace Unity.Licensing.Client.Services.Licensing
             // same fixed message.
             if (!m_Configuration.IsValid)
             {
-                errorMessage = $"{LicensingServiceConfiguration.InvalidErrorMessage}";
+                errorMessage = LicensingServiceConfiguration.InvalidErrorMessage;
                 return false;
             }
 
